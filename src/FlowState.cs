@@ -1,0 +1,14 @@
+namespace WeTank
+{
+    public enum FlowState
+    {
+        /// <summary>
+        /// Values are explicit so that renaming or reordering members leaves stored numbers
+        /// unchanged.
+        /// </summary>
+        Boot = 0,
+        MainMenu = 1,
+        Connecting = 2,
+        InSession = 3
+    }
+}
