@@ -24,7 +24,7 @@ namespace WeTank
             {
                 Debug.LogWarning($"[WeTank] Actor id {tank.ActorId} registered twice; replacing {existing.name} with {tank.name}");
                 Unregister(existing);
-                if (existing.Kind != ActorKind.Local)
+                if (!existing.IsLocalHuman)
                 {
                     existing.InputSource = null;
                     existing.gameObject.SetActive(false);

@@ -341,7 +341,7 @@ namespace WeTank
             UIKit.HBox(m_Error, 16f, new RectOffset(18, 16, 16, 18),
                 TextAnchor.MiddleLeft, false);
             // The banner grows vertically to fit long messages; width stays fixed at ErrorWidth.
-            UIKit.FitContent(m_Error, height: true);
+            UIKit.FitContent(m_Error, vertical: true);
 
             // A round ! badge.
             var badge = UIKit.Fill(m_Error, Color.white, "Icon");

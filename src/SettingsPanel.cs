@@ -198,7 +198,7 @@ namespace WeTank
             m_Sfx.SetValueWithoutNotify(sfx);
             m_MusicValue.text = Percent(music);
             m_SfxValue.text = Percent(sfx);
-            m_Camera.Select(CameraSetting(), raise: false);
+            m_Camera.Select(CameraSetting(), notify: false);
             // Seeding this with the opposite of the real state forces RefreshMinimap to repaint
             // the toggle.
             m_ShownMinimap = !Minimap.Visible;

@@ -573,7 +573,7 @@ namespace WeTank
             if (!GameFlow.InSession || InputGate.GameplayBlocked) return true;
             MatchPhase p = MatchClient.Phase;
             // Between rounds and during votes the laser shows even when pointing at nothing.
-            return p == MatchPhase.RoalVote || p == MatchPhase.RoundOver;
+            return p == MatchPhase.Lobby || p == MatchPhase.RoundOver;
         }
 
         HudPanel PanelUnder(Transform hand, out float distance)
