@@ -605,10 +605,10 @@ namespace WeTank
                         HudPanel best = null;
                         float bestDistance = float.MaxValue;
                         Vector3 hit = Vector3.zero;
-                        foreach (var panel in HudPanel.All)
+                        foreach (var candidate in HudPanel.All)
                         {
-                            if (panel.RaycastVr(ray, out float d, out Vector3 p) && d < bestDistance)
-                            { best = panel; bestDistance = d; hit = p; }
+                            if (candidate.RaycastVr(ray, out float d, out Vector3 p) && d < bestDistance)
+                            { best = candidate; bestDistance = d; hit = p; }
                         }
                         // Both hands may not hold the same panel; a grip aimed at the panel the
                         // other hand holds is ignored.

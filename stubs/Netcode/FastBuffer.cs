@@ -20,11 +20,9 @@ namespace Unity.Netcode
         }
 
         State S => m_S?.Data != null ? m_S : throw new InvalidOperationException("FastBufferWriter is not initialized or was disposed.");
-        public bool IsInitialized => m_S?.Data != null;
         public int Position => S.Position;
         public int Length => Math.Max(S.Length, S.Position);
         public int Capacity => S.Data.Length;
-        public int MaxCapacity => S.MaxSize;
 
         public void Dispose() { if (m_S != null) m_S.Data = null; }
 

@@ -11,8 +11,22 @@ namespace Unity.Netcode
     [DefaultExecutionOrder(-1000)]
     public class NetworkManager : MonoBehaviour
     {
+        public struct ConnectionApprovalRequest
+        {
+            public byte[] Payload;
+            public ulong ClientNetworkId;
+        }
+
+        public class ConnectionApprovalResponse
+        {
+            public bool Approved;
+            public bool CreatePlayerObject;
+            // While true the manager waits; approval completes in the frame after it is cleared.
+            public bool Pending;
+            public string Reason;
+        }
+
         public const ulong ServerClientId = 0;
-        public static NetworkManager Singleton { get; private set; }
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
@@ -41,13 +55,7 @@ namespace Unity.Netcode
         readonly List<(string name, byte[] data)> m_ToSelf = new List<(string, byte[])>();
         NetworkTransport m_Transport;
 
-        void Awake() { if (Singleton == null) Singleton = this; }
-
-        void OnDestroy()
-        {
-            if (IsListening) ShutdownInternal();
-            if (Singleton == this) Singleton = null;
-        }
+        void OnDestroy() { if (IsListening) ShutdownInternal(); }
 
         void OnApplicationQuit() { if (IsListening) ShutdownInternal(); }
 

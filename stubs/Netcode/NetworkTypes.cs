@@ -1,5 +1,5 @@
 // Stand-in for Netcode for GameObjects' small types (no Unity here): delivery kinds, config, approval,
-// the transport base class and NetworkBehaviour.
+// the transport base class and NetworkBehaviour (the approval types are nested in NetworkManager.cs).
 using System;
 using UnityEngine;
 
@@ -16,26 +16,6 @@ namespace Unity.Netcode
         public NetworkTransport NetworkTransport;
         public bool ConnectionApproval;
         public byte[] ConnectionData = new byte[0];
-        public uint TickRate = 30;
-        public int ClientConnectionBufferTimeout = 10;
-    }
-
-    public struct ConnectionApprovalRequest
-    {
-        public byte[] Payload;
-        public ulong ClientNetworkId;
-    }
-
-    public class ConnectionApprovalResponse
-    {
-        public bool Approved;
-        public bool CreatePlayerObject;
-        public uint? PlayerPrefabHash;
-        public Vector3? Position;
-        public Quaternion? Rotation;
-        // While true the manager waits; approval completes in the frame after it is cleared.
-        public bool Pending;
-        public string Reason;
     }
 
     public abstract class NetworkTransport : MonoBehaviour

@@ -1,6 +1,6 @@
 // Stand-in for Unity Transport's UnityTransport (no Unity here): TCP on 127.0.0.1 with length-prefixed frames,
-// a reader thread per connection, events handed to NetworkManager on the main thread, and ping/pong frames
-// that measure the round trip. With relay data it listens on / connects to the relay allocation's port.
+// a reader thread per connection, events handed to NetworkManager on the main thread, ping/pong frames that
+// measure the round trip (answered once a frame), and the relay allocation's port when relay data is set.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -46,6 +46,7 @@ namespace Unity.Netcode.Transports.UTP
             public volatile bool Closing;   // closed by this side: nothing more is reported for it
             public long LastReceive;        // clock ms
             public long NextPing;
+            public long PingToAnswer = -1;  // the peer's latest ping stamp, answered from the main thread
             public double Rtt = -1;
         }
 
@@ -165,7 +166,7 @@ namespace Unity.Netcode.Transports.UTP
         {
             s.NoDelay = true;
             s.SendTimeout = 5000;
-            var c = new Conn { Id = id, Socket = s, LastReceive = Now, NextPing = Now };
+            var c = new Conn { Id = id, Socket = s, LastReceive = Now, NextPing = Now + 100 };
             run.Conns[id] = c;
             if (run.Stopped) Close(c); // lost a race with Shutdown
             return c;
@@ -183,7 +184,7 @@ namespace Unity.Netcode.Transports.UTP
                     var body = new byte[len];
                     if (!ReadExact(c.Socket, body, len)) break;
                     Interlocked.Exchange(ref c.LastReceive, Now);
-                    if (head[4] == k_Ping) SendFrame(c, k_Pong, body);
+                    if (head[4] == k_Ping && len == 8) Interlocked.Exchange(ref c.PingToAnswer, BinaryPrimitives.ReadInt64LittleEndian(body));
                     else if (head[4] == k_Pong && len == 8)
                     {
                         double sample = (s_Clock.ElapsedTicks - BinaryPrimitives.ReadInt64LittleEndian(body)) * 1000.0 / Stopwatch.Frequency;
@@ -264,7 +265,9 @@ namespace Unity.Netcode.Transports.UTP
             return e.ev;
         }
 
-        // Pings every HeartbeatTimeoutMS; a peer silent for DisconnectTimeoutMS counts as gone.
+        // Pings every HeartbeatTimeoutMS and answers the peer's pings here, on the main thread once a frame as
+        // the real transport does, so the round trip includes the frame delay; a peer silent for
+        // DisconnectTimeoutMS counts as gone.
         void Heartbeat(Run run)
         {
             long now = Now;
@@ -276,6 +279,12 @@ namespace Unity.Netcode.Transports.UTP
                 {
                     try { c.Socket.Dispose(); } catch (Exception) { }
                     continue; // the reader fails and reports the disconnect
+                }
+                long answer = Interlocked.Exchange(ref c.PingToAnswer, -1);
+                if (answer >= 0)
+                {
+                    BinaryPrimitives.WriteInt64LittleEndian(stamp, answer);
+                    SendFrame(c, k_Pong, stamp);
                 }
                 if (now < c.NextPing) continue;
                 c.NextPing = now + Math.Max(50, HeartbeatTimeoutMS);

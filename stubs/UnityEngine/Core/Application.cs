@@ -15,12 +15,10 @@ namespace UnityEngine
         public static RuntimePlatform? PlatformOverride { get; set; }
         public static RuntimePlatform platform => PlatformOverride ?? RuntimePlatform.LinuxPlayer;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
         public static bool runInBackground { get; set; }
 
         // Like the player: the request is handled at the end of the frame (EngineLoop).
         public static void Quit() => EngineLoop.RequestQuit();
-        public static void Quit(int exitCode) => Quit();
 
         internal static bool AllowQuit()
         {

@@ -66,9 +66,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float time { get; set; }
         public bool isPlaying => m_Playing && isActiveAndEnabled;
 
@@ -80,7 +78,6 @@ namespace UnityEngine
         }
         public void Stop() { m_Playing = false; time = 0f; }
         public void Pause() => m_Playing = false;
-        public void UnPause() { if (clip != null) m_Playing = true; }
 
         void Update()
         {

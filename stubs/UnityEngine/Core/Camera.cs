@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's Camera (no Unity here, nothing is drawn): settings and the projection maths.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,8 +10,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         static readonly List<Camera> s_All = new List<Camera>();
-        // Set by the headset stand-in: whether an XR display is running (cameras then render in stereo).
-        internal static Func<bool> s_XrDisplayRunning;
         float? m_Aspect;
         Matrix4x4? m_Projection;
 
@@ -28,35 +25,24 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera[] allCameras { get { s_All.RemoveAll(c => !c); return s_All.FindAll(c => c.isActiveAndEnabled).ToArray(); } }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-        public bool stereoEnabled => stereoTargetEye != StereoTargetEyeMask.None && targetTexture == null && (s_XrDisplayRunning?.Invoke() ?? false);
-        public int targetDisplay { get; set; }
+        // Stereo while an XR display runs (it then reports an eye texture size) and the camera targets the eyes.
+        public bool stereoEnabled => stereoTargetEye != StereoTargetEyeMask.None && targetTexture == null && XR.XRSettings.eyeTextureWidth > 0;
         public RenderTexture targetTexture { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
-        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
 
-        public Rect pixelRect
-        {
-            get
-            {
-                float w = targetTexture != null ? targetTexture.width : Screen.width, h = targetTexture != null ? targetTexture.height : Screen.height;
-                return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h);
-            }
-        }
+        // The whole screen, or the target texture.
+        Rect pixelRect => targetTexture != null ? new Rect(0, 0, targetTexture.width, targetTexture.height) : new Rect(0, 0, Screen.width, Screen.height);
         public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
         public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
         public float aspect
@@ -64,18 +50,16 @@ namespace UnityEngine
             get => m_Aspect ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f);
             set => m_Aspect = value;
         }
-        public void ResetAspect() => m_Aspect = null;
         public Matrix4x4 projectionMatrix
         {
             get => m_Projection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
             set => m_Projection = value;
         }
-        public void ResetProjectionMatrix() => m_Projection = null;
 
-        // View-space half extents of the frustum at distance 1 (or the ortho box).
+        // View-space half extents of the frustum at distance z.
         Vector2 HalfExtent(float z)
         {
-            float h = orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
+            float h = z * Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
             return new Vector2(h * aspect, h);
         }
         // z of the result is the distance along the camera's forward axis.
@@ -86,12 +70,6 @@ namespace UnityEngine
             var e = HalfExtent(v.z);
             var pr = pixelRect;
             return new Vector3(pr.x + (v.x / e.x * 0.5f + 0.5f) * pr.width, pr.y + (v.y / e.y * 0.5f + 0.5f) * pr.height, v.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 world)
-        {
-            var s = WorldToScreenPoint(world);
-            var pr = pixelRect;
-            return new Vector3((s.x - pr.x) / pr.width, (s.y - pr.y) / pr.height, s.z);
         }
         public Vector3 ScreenToWorldPoint(Vector3 screen)
         {

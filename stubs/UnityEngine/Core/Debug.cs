@@ -17,8 +17,5 @@ namespace UnityEngine
         public static void LogError(object message) => Write("Error: ", message);
         public static void LogError(object message, Object context) => Write("Error: ", message);
         public static void LogException(Exception exception) => Write("Exception: ", exception);
-        public static void LogException(Exception exception, Object context) => Write("Exception: ", exception);
-        public static void LogFormat(string format, params object[] args) => Write("", string.Format(format, args));
-        public static void Assert(bool condition, object message = null) { if (!condition) Write("Assertion failed: ", message ?? ""); }
     }
 }

@@ -61,7 +61,7 @@ namespace UnityEngine
             s_Behaviours.Insert(i, b);
             if (!active) return;
             Awake(b);
-            if (b.m_Enabled && !b.m_Destroyed) Enable(b);
+            if (b.m_Enabled && !b.m_Destroyed && b.m_GameObject.activeInHierarchy) Enable(b);
         }
         static void Awake(Behaviour b)
         {
@@ -134,7 +134,7 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.s_UnscaledDelta = deltaTime;
-            Time.s_Delta = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
+            Time.s_Delta = Math.Min(deltaTime, Time.MaximumDeltaTime) * Time.timeScale;
             Time.s_Time += Time.s_Delta;
             Time.s_UnscaledTime += deltaTime;
             Input.BeginFrame();
@@ -146,11 +146,7 @@ namespace UnityEngine
             {
                 Time.s_FixedTime += Time.fixedDeltaTime;
                 Time.s_InFixed = true;
-                try
-                {
-                    RunPhase(m => m.FixedUpdate);
-                    Coroutine.Resume(Coroutine.Wait.Fixed);
-                }
+                try { RunPhase(m => m.FixedUpdate); }
                 finally { Time.s_InFixed = false; }
             }
             RunStarts();

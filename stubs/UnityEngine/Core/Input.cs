@@ -32,8 +32,6 @@ namespace UnityEngine
         public static bool mousePresent => true;
         public static bool touchSupported => false;
         public static int touchCount => 0;
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);

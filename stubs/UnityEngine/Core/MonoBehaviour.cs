@@ -23,7 +23,6 @@ namespace UnityEngine
             foreach (var c in Coroutine.s_Running.ToArray()) if (c.m_Owner == this && c.m_Root == routine) c.Stop();
         }
         public void StopAllCoroutines() => Coroutine.StopAll(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -34,7 +33,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -49,24 +47,12 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { m_End = Time.realtimeSinceStartup + time; }
         public override bool keepWaiting => Time.realtimeSinceStartup < m_End;
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
 
     // A running coroutine: a stack of enumerators (nested IEnumerators run inside) and what it waits for.
     public sealed class Coroutine : YieldInstruction
     {
         internal static readonly List<Coroutine> s_Running = new List<Coroutine>();
-        internal enum Wait { Frame, Seconds, EndOfFrame, Fixed, Other }
+        internal enum Wait { Frame, Seconds, EndOfFrame, Other }
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Root;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
@@ -102,7 +88,7 @@ namespace UnityEngine
         }
         bool Ready(Wait phase)
         {
-            if (Time.frameCount <= m_YieldFrame && m_Wait != Wait.EndOfFrame && m_Wait != Wait.Fixed) return false;
+            if (Time.frameCount <= m_YieldFrame && m_Wait != Wait.EndOfFrame) return false;
             switch (m_Wait)
             {
                 case Wait.Frame: return phase == Wait.Frame;
@@ -124,8 +110,11 @@ namespace UnityEngine
                 if (!moved)
                 {
                     m_Stack.Pop();
-                    if (m_Stack.Count == 0) { Stop(); return; }
-                    continue;
+                    if (m_Stack.Count > 0) continue;
+                    Stop();
+                    // Whoever waits on this coroutine goes on at once.
+                    foreach (var c in s_Running.ToArray()) if (c.m_WaitFor == this && !c.m_Done) c.Advance();
+                    return;
                 }
                 m_YieldFrame = Time.frameCount;
                 m_WaitFor = null;
@@ -133,7 +122,6 @@ namespace UnityEngine
                 {
                     case WaitForSeconds ws: m_Wait = Wait.Seconds; m_ResumeAt = Time.timeAsDouble + ws.m_Seconds; return;
                     case WaitForEndOfFrame _: m_Wait = Wait.EndOfFrame; return;
-                    case WaitForFixedUpdate _: m_Wait = Wait.Fixed; return;
                     case Coroutine co: m_Wait = Wait.Other; m_WaitFor = co; return;
                     case IEnumerator nested: m_Stack.Push(nested); continue;
                     default: m_Wait = Wait.Frame; return;

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         static int s_NextId;
@@ -14,7 +12,6 @@ namespace UnityEngine
         internal bool m_Destroyed;
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         // A copy with its own identity (Instantiate of assets, Renderer.material); subclasses copy their own tables.
         internal virtual Object ShallowCopy()
         {
@@ -67,7 +64,6 @@ namespace UnityEngine
 
         // Find*: components on live game objects that are active in the hierarchy (assets excluded).
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
         public static Object FindObjectOfType(Type type, bool includeInactive = false)
         {
             foreach (var o in FindAll(type, includeInactive)) return o;

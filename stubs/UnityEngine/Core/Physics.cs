@@ -9,7 +9,6 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion r) => transform.rotation = r;
     }
@@ -17,7 +16,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
         // World-space box around the collider's local shape.
         public Bounds bounds
@@ -54,11 +52,5 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         internal override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2f, height, radius * 2f));
-    }
-
-    public sealed class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
     }
 }

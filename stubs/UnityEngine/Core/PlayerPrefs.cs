@@ -69,9 +69,7 @@ namespace UnityEngine
         }
         static string Get(string key) { _ = FilePath; return s_Values.TryGetValue(key, out var v) ? v : null; }
 
-        public static bool HasKey(string key) => Get(key) != null;
         public static void DeleteKey(string key) { _ = FilePath; s_Values.Remove(key); }
-        public static void DeleteAll() { _ = FilePath; s_Values.Clear(); }
         public static string GetString(string key, string defaultValue = "") => Get(key) ?? defaultValue;
         public static int GetInt(string key, int defaultValue = 0) => int.TryParse(Get(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => float.TryParse(Get(key), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : defaultValue;

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-
         // Size of a root RectTransform (no RectTransform parent); the Canvas sets it. Null result -> sizeDelta.
         internal static Func<RectTransform, Vector2?> s_RootSize;
 
@@ -19,11 +16,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
-            set { m_AnchoredPosition = value; m_LocalPosition.z = value.z; }
-        }
         public Vector2 offsetMin
         {
             get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
@@ -68,26 +60,15 @@ namespace UnityEngine
             set { m_AnchoredPosition = (Vector2)value - AnchorReference(); m_LocalPosition = value; }
         }
 
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
+        // Bottom-left, top-left, top-right, bottom-right of rect, in world space.
         public void GetWorldCorners(Vector3[] corners)
         {
-            GetLocalCorners(corners);
+            var r = rect;
             var m = localToWorldMatrix;
-            for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint3x4(corners[i]);
-        }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            var sd = m_SizeDelta;
-            sd[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            m_SizeDelta = sd;
+            corners[0] = m.MultiplyPoint3x4(new Vector3(r.xMin, r.yMin, 0f));
+            corners[1] = m.MultiplyPoint3x4(new Vector3(r.xMin, r.yMax, 0f));
+            corners[2] = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0f));
+            corners[3] = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMin, 0f));
         }
     }
 }

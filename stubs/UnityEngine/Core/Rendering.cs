@@ -21,9 +21,7 @@ namespace UnityEngine
         {
             ["Standard"] = s_Lit,
             ["Unlit/Color"] = new[] { "_Color" },
-            ["Unlit/Texture"] = new[] { "_MainTex" },
             ["UI/Default"] = new[] { "_Color", "_MainTex" },
-            ["Sprites/Default"] = new[] { "_Color", "_MainTex" },
         };
         internal HashSet<int> m_Properties = new HashSet<int>();
 
@@ -49,22 +47,18 @@ namespace UnityEngine
     {
         static readonly int s_ColorId = Shader.PropertyToID("_Color");
         Dictionary<int, object> m_Values = new Dictionary<int, object>();
-        HashSet<string> m_Keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; name = ""; }
         public Material(Material source)
         {
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             m_Values = new Dictionary<int, object>(source.m_Values);
-            m_Keywords = new HashSet<string>(source.m_Keywords);
         }
         // The default material of primitives (Standard, white).
         internal static Material Default => new Material(Shader.Find("Standard")) { name = "Default-Material" };
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor(s_ColorId); set => SetColor(s_ColorId, value); }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -77,11 +71,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => m_Values[id] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => m_Values.TryGetValue(id, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         internal override Object ShallowCopy() => new Material(this);
     }
@@ -89,7 +78,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
-        public bool isEmpty => m_Values.Count == 0;
         public void Clear() => m_Values.Clear();
         public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => m_Values[id] = value;
@@ -97,7 +85,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => m_Values[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => m_Values.TryGetValue(id, out var v) && v is Color c ? c : default;
-        public float GetFloat(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             m_Values.Clear();
@@ -110,7 +97,6 @@ namespace UnityEngine
         static readonly Dictionary<PrimitiveType, Mesh> s_Primitives = new Dictionary<PrimitiveType, Mesh>();
         public Mesh() { name = ""; }
         public Bounds bounds { get; set; }
-        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
 
         // Unity's built-in primitive meshes: their names and local bounds.
         internal static Mesh Primitive(PrimitiveType type)
@@ -130,17 +116,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_Mesh;
-        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !m_Mesh.name.EndsWith(" Instance")) { m_Mesh = (Mesh)m_Mesh.ShallowCopy(); m_Mesh.name += " Instance"; }
-                return m_Mesh;
-            }
-            set => m_Mesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Renderer : Component
@@ -151,10 +127,8 @@ namespace UnityEngine
         Dictionary<int, MaterialPropertyBlock> m_SlotBlocks;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -200,9 +174,8 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(m_Block);
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) =>
             dest.CopyFrom(m_SlotBlocks != null && m_SlotBlocks.TryGetValue(materialIndex, out var b) ? b : null);
-        public bool HasPropertyBlock() => m_Block != null || (m_SlotBlocks != null && m_SlotBlocks.Count > 0);
 
-        internal virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
+        Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
         // World-space box around the mesh bounds (a point at the transform without a mesh).
         public Bounds bounds
         {
@@ -221,10 +194,4 @@ namespace UnityEngine
     }
 
     public sealed class MeshRenderer : Renderer { }
-
-    public sealed class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Mesh BoundsMesh => sharedMesh;
-    }
 }

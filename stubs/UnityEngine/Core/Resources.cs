@@ -19,7 +19,7 @@ namespace UnityEngine
             {
                 if (s_Holder == null)
                 {
-                    s_Holder = new GameObject("(assets)") { hideFlags = HideFlags.HideAndDontSave };
+                    s_Holder = new GameObject("(assets)");
                     s_Holder.SetActive(false);
                 }
                 return s_Holder.transform;

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         public static bool fullScreen
         {
@@ -22,11 +21,8 @@ namespace UnityEngine
     public class Display
     {
         public static Display main { get; } = new Display();
-        public static Display[] displays => new[] { main };
         public int systemWidth => 1920;
         public int systemHeight => 1080;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
     }
 
     public static class Cursor

@@ -14,14 +14,11 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDelta;
-        public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        internal const float MaximumDeltaTime = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
     }
 }

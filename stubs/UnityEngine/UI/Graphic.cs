@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's graphics (no Unity here): Graphic/Image state, Outline/Shadow settings,
+// Stand-in for UnityEngine.UI's graphics (no Unity here): Graphic/Image/RawImage state, Outline/Shadow settings,
 // CanvasScaler (scale factor from the screen) and GraphicRaycaster (hit tests of the canvas's graphics).
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -82,6 +82,12 @@ namespace UnityEngine.UI
         public bool fillClockwise { get; set; } = true;
         public int fillOrigin { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
