@@ -41,11 +41,8 @@ namespace UnityEngine
         public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; SyncOverlay(); } }
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public float planeDistance { get; set; } = 100f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
 
         // Overlay roots take it from an enabled CanvasScaler; nested canvases share their root's.
@@ -56,7 +53,7 @@ namespace UnityEngine
                 var root = rootCanvas;
                 if (root != this) return root.scaleFactor;
                 var scaler = GetComponent<CanvasScaler>();
-                if (scaler != null && scaler.enabled) return m_RenderMode == RenderMode.WorldSpace ? scaler.dynamicPixelsPerUnit : scaler.ComputeScaleFactor();
+                if (scaler != null && scaler.enabled) return m_RenderMode == RenderMode.WorldSpace ? 1f : scaler.ComputeScaleFactor();
                 return m_ScaleFactor;
             }
             set { if (value > 0f) m_ScaleFactor = value; }
@@ -144,12 +141,5 @@ namespace UnityEngine
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
             ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
-        {
-            if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
-            var p = cam.WorldToScreenPoint(worldPoint);
-            return new Vector2(p.x, p.y);
-        }
     }
 }

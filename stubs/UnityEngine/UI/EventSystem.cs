@@ -32,17 +32,10 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
+        public BaseEventData(EventSystem eventSystem) { }
         public bool used { get; private set; }
         public void Use() { used = true; }
         public virtual void Reset() { used = false; }
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
     }
 
     public class PointerEventData : BaseEventData
@@ -90,15 +83,10 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
         public bool isValid => module != null && gameObject != null;
-        public void Clear() { this = default; }
-        public override string ToString() => isValid ? "Name: " + gameObject + " depth " + depth + " distance " + distance : "";
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -206,7 +194,6 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
         public bool isFocused => m_HasFocus;
@@ -219,11 +206,6 @@ namespace UnityEngine.EventSystems
             s_Systems.Remove(this);
         }
         protected virtual void OnApplicationFocus(bool hasFocus) { m_HasFocus = hasFocus; }
-
-        protected override void Start()
-        {
-            if (firstSelectedGameObject != null && m_CurrentSelected == null) SetSelectedGameObject(firstSelectedGameObject);
-        }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, m_DummyData ??= new BaseEventData(this));
 
@@ -266,7 +248,6 @@ namespace UnityEngine.EventSystems
                 if (lhs.module.renderOrderPriority != rhs.module.renderOrderPriority)
                     return rhs.module.renderOrderPriority.CompareTo(lhs.module.renderOrderPriority);
             }
-            if (lhs.sortingLayer != rhs.sortingLayer) return rhs.sortingLayer.CompareTo(lhs.sortingLayer);
             if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
             if (lhs.depth != rhs.depth && lhs.module.rootRaycaster == rhs.module.rootRaycaster) return rhs.depth.CompareTo(lhs.depth);
             if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);

@@ -25,9 +25,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
 
         // Walks up the parents asking each ICanvasRaycastFilter (CanvasGroup: blocksRaycasts) as Unity does.
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -57,26 +54,18 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
         public enum Origin360 { Bottom, Right, Top, Left }
 
         float m_FillAmount = 1f;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
         public bool fillClockwise { get; set; } = true;
@@ -99,7 +88,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
 
     public class Outline : Shadow { }
@@ -112,11 +100,9 @@ namespace UnityEngine.UI
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         // Unity's formula: ScaleWithScreenSize blends the width and height ratios in log space.
         internal float ComputeScaleFactor()
@@ -142,9 +128,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
         public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
 
         Canvas canvas => GetComponent<Canvas>();
         bool Overlay(Canvas c) => c.renderMode == RenderMode.ScreenSpaceOverlay || (c.renderMode == RenderMode.ScreenSpaceCamera && c.worldCamera == null);
@@ -212,8 +196,8 @@ namespace UnityEngine.UI
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = g.gameObject, module = this, distance = distance, screenPosition = pos,
-                    index = resultAppendList.Count, depth = depth, sortingLayer = c.sortingLayerID, sortingOrder = c.sortingOrder,
-                    worldPosition = ray.origin + ray.direction * distance, worldNormal = -t.forward,
+                    index = resultAppendList.Count, depth = depth, sortingOrder = c.sortingOrder,
+                    worldPosition = ray.origin + ray.direction * distance,
                 });
             }
         }

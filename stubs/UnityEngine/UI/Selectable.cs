@@ -45,7 +45,6 @@ namespace UnityEngine.UI
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         protected bool isPointerInside { get; set; }
         protected bool isPointerDown { get; set; }
         protected bool hasSelection { get; set; }

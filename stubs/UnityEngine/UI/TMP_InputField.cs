@@ -33,21 +33,13 @@ namespace TMPro
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public TMP_FontAsset fontAsset { get; set; }
-        public float pointSize { get; set; }
         public int characterLimit { get; set; }
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
         public CharacterValidation characterValidation { get; set; }
         public bool readOnly { get; set; }
-        public bool richText { get; set; } = true;
         public bool onFocusSelectAll { get; set; } = true;
         public bool restoreOriginalTextOnEscape { get; set; } = true;
-        public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        public bool customCaretColor { get; set; }
-        public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
-        public int caretWidth { get; set; } = 1;
-        public float caretBlinkRate { get; set; } = 0.85f;
         public bool isFocused => m_Focused;
 
         public string text { get => m_Text; set => SetText(value, true); }
@@ -56,7 +48,6 @@ namespace TMPro
         public int caretPosition { get => m_Caret; set => selectionAnchorPosition = selectionFocusPosition = value; }
         public int selectionAnchorPosition { get => m_Anchor; set => m_Anchor = Mathf.Clamp(value, 0, m_Text.Length); }
         public int selectionFocusPosition { get => m_Caret; set => m_Caret = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int stringPosition { get => caretPosition; set => caretPosition = value; }
 
         void SetText(string value, bool notify)
         {

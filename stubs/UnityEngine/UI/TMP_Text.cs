@@ -1,6 +1,5 @@
 // Stand-in for TextMeshPro's text and font asset (no Unity here): the text settings, and preferred sizes
 // estimated from the character count (0.55 em wide, 1.2 em per line) since nothing is rendered.
-using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
@@ -25,27 +24,14 @@ namespace TMPro
     // Glyphs: printable ASCII and Latin-1 (no glyph rendering here, so that is what "the font has" means).
     public class TMP_FontAsset : ScriptableObject
     {
-        public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
-
-        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false)
-        {
-            if ((character >= 0x20 && character <= 0x7E) || (character >= 0xA0 && character <= 0xFF)) return true;
-            if (searchFallbacks)
-                foreach (var f in fallbackFontAssetTable) if (f != null && f.HasCharacter(character)) return true;
-            return false;
-        }
-        public bool HasCharacters(string text)
-        {
-            foreach (var c in text) if (!HasCharacter(c)) return false;
-            return true;
-        }
+        public bool HasCharacter(char character, bool searchFallbacks = false, bool tryAddCharacter = false) =>
+            (character >= 0x20 && character <= 0x7E) || (character >= 0xA0 && character <= 0xFF);
     }
 
     public abstract class TMP_Text : MaskableGraphic
     {
         string m_Text = "";
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
-        public void SetText(string sourceText) => text = sourceText;
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
@@ -58,13 +44,10 @@ namespace TMPro
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
         public float outlineWidth { get; set; }
         public float characterSpacing { get; set; }
-        public float wordSpacing { get; set; }
         public float lineSpacing { get; set; }
         public Vector4 margin { get; set; }
         public bool richText { get; set; } = true;
         public bool isRightToLeftText { get; set; }
-        public int maxVisibleCharacters { get; set; } = 99999;
-        public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
 
