@@ -60,10 +60,11 @@ namespace WeTank.Tests
             Assert.True(done(), "timed out waiting for " + what);
         }
 
+        /// Held for two frames, so at least one fixed step sees it held.
         public static void Key(KeyCode key)
         {
             Input.SetKey(key, true);
-            Frames(1);
+            Frames(2);
             Input.SetKey(key, false);
             Frames(1);
         }
