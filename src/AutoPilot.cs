@@ -28,6 +28,9 @@ namespace WeTank
             m_TestsRunning = 2;
             StartCoroutine(Track(MusicSelfTest.Run()));
             StartCoroutine(Track(FeatureSelfTest.Run(this)));
+            // Where VR is offered (a headset attached) the run plays in it; started after the feature
+            // test has noted the flat camera, so its VR stop can be checked against that.
+            if (XrSession.Supported) XrSession.Start();
         }
 
         /// <summary>Runs one test and counts it done when it ends; a test that throws is left to the cap.</summary>

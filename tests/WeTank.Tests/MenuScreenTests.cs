@@ -255,23 +255,30 @@ namespace WeTank.Tests
         public void VrRowOnlyWhereVrIsSupported()
         {
             Game.Reset();
-            Game.Click("SETTINGS");
-            Assert.False(Game.Shows("VR HEADSET"));
-            Game.Click("CLOSE");
-            Object.DestroyImmediate(GameObject.Find(Set));  // a fresh run on a VR-capable machine
             var was = Application.PlatformOverride;
-            Application.PlatformOverride = RuntimePlatform.WindowsPlayer;
             try
             {
-                Game.Click("SETTINGS");
-                Assert.True(Game.Shows("VR HEADSET"));
-                Game.Click("CLOSE");
+                foreach (bool vr in new[] { false, true })
+                {
+                    // A fresh run on a machine with or without VR: the panel is built on first show.
+                    Application.PlatformOverride = vr ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+                    DropSettingsPanel();
+                    Game.Click("SETTINGS");
+                    Assert.Equal(vr, Game.Shows("VR HEADSET"));
+                    Game.Click("CLOSE");
+                }
             }
             finally
             {
                 Application.PlatformOverride = was;
-                Object.DestroyImmediate(GameObject.Find(Set));
+                DropSettingsPanel();
             }
+        }
+
+        static void DropSettingsPanel()
+        {
+            var panel = GameObject.Find(Set);
+            if (panel != null) Object.DestroyImmediate(panel);
         }
 
         /// Long waits in quarter-second frames.
