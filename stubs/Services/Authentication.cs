@@ -10,6 +10,7 @@ namespace Unity.Services.Authentication
         bool IsSignedIn { get; }
         string PlayerId { get; }
         Task SignInAnonymouslyAsync();
+        void SignOut(bool clearCredentials = false);
     }
 
     public static class AuthenticationService
@@ -24,13 +25,15 @@ namespace Unity.Services.Authentication
             public bool IsSignedIn { get; private set; }
             public string PlayerId { get; private set; }
 
-            public Task SignInAnonymouslyAsync()
+            public async Task SignInAnonymouslyAsync()
             {
+                await UnityServices.RoundTrip();
                 // A fresh id per process, shaped like the service's (28 letters and digits).
                 if (PlayerId == null) PlayerId = Guid.NewGuid().ToString("N").Substring(0, 28);
                 IsSignedIn = true;
-                return Task.CompletedTask;
             }
+
+            public void SignOut(bool clearCredentials = false) => IsSignedIn = false;
         }
     }
 

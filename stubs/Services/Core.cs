@@ -20,6 +20,9 @@ namespace Unity.Services.Core
             return Task.CompletedTask;
         }
 
+        // The services answer over the network: each call takes a moment like a round trip.
+        internal static Task RoundTrip() => Task.Delay(250);
+
         internal static void Require()
         {
             if (State != ServicesInitializationState.Initialized)

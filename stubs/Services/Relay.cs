@@ -41,17 +41,18 @@ namespace Unity.Services.Relay
 
         sealed class LocalRelay : IRelayService
         {
-            // No awaits inside: each completes at once (a failure as a faulted task, as the real calls give).
+            // Each answers after a round trip (a failure as a faulted task, as the real calls give).
             public async Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null)
             {
+                await UnityServices.RoundTrip();
                 if (maxConnections < 1 || maxConnections > 100)
                     throw new RelayServiceException(RelayExceptionReason.InvalidRequest, "Bad Request: max connections must be between 1 and 100");
                 return RelayRegistry.Create();
             }
 
-            public async Task<string> GetJoinCodeAsync(Guid allocationId) => RelayRegistry.CodeFor(allocationId);
+            public async Task<string> GetJoinCodeAsync(Guid allocationId) { await UnityServices.RoundTrip(); return RelayRegistry.CodeFor(allocationId); }
 
-            public async Task<JoinAllocation> JoinAllocationAsync(string joinCode) => RelayRegistry.Join(joinCode);
+            public async Task<JoinAllocation> JoinAllocationAsync(string joinCode) { await UnityServices.RoundTrip(); return RelayRegistry.Join(joinCode); }
         }
     }
 

@@ -122,7 +122,7 @@ namespace WeTank.Tests
             {
                 TypeCode(code);
                 Game.Click("JOIN");
-                Game.Until(() => Game.Shows("Connecting to the host..."), 5f);
+                Game.Until(() => Game.Shows("Connecting to the host..."), 60f);
                 Assert.Equal(FlowState.Connecting, GameFlow.State);
                 Assert.True(Game.Shows("CONNECTING"));
                 Game.Click("PRACTICE VS BOTS");  // the menu underneath takes no clicks meanwhile
@@ -142,13 +142,13 @@ namespace WeTank.Tests
             Game.Reset();
             TypeCode("QQQQQQ");                  // no host ever made this code
             Game.Click("JOIN");
-            Game.Until(() => GameFlow.State == FlowState.MainMenu && Game.Shows("No game found"), 5f);
+            Game.Until(() => GameFlow.State == FlowState.MainMenu && Game.Shows("No game found"), 60f);
             string code = DeadEndCode();
             try
             {
                 TypeCode(code);
                 Game.Click("JOIN");
-                Game.Until(() => Game.Shows("Connecting to the host..."), 5f);
+                Game.Until(() => Game.Shows("Connecting to the host..."), 60f);
                 Wait(24f);
                 Assert.Equal(FlowState.Connecting, GameFlow.State);
                 Wait(2f);
@@ -164,7 +164,7 @@ namespace WeTank.Tests
             Game.Reset();
             var code = Find<TextMeshProUGUI>(Lobby, "Join Code");
             Game.Click("HOST ONLINE");
-            Game.Until(() => code.isActiveAndEnabled, 5f);
+            Game.Until(() => code.isActiveAndEnabled, 60f);
             Assert.Equal("JOIN CODE  " + Session.JoinCode, code.text);
             Game.Click("LEAVE");
             Assert.Equal(FlowState.MainMenu, GameFlow.State);

@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using TMPro;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Unity.Networking.Transport.Relay;
+using Unity.Services.Authentication;
+using Unity.Services.Core;
 using UnityEngine;
 using WeTank;
 using Xunit;
@@ -37,8 +40,8 @@ namespace WeTank.Tests
             /// Hosts on a fresh relay allocation, as HOST ONLINE does, and gives its join code.
             public string Host()
             {
-                RelayConnector.SignInAsync().Wait();
-                var (allocation, code) = RelayConnector.CreateAsync(3).Result;
+                Answer(RelayConnector.SignInAsync());
+                var (allocation, code) = Answer(RelayConnector.CreateAsync(3));
                 Transport.SetRelayServerData(new RelayServerData(allocation, "dtls"));
                 Assert.True(NM.StartServer());
                 Listen();
@@ -47,7 +50,7 @@ namespace WeTank.Tests
 
             public void Join(string code, string name)
             {
-                Transport.SetRelayServerData(new RelayServerData(RelayConnector.JoinAsync(code).Result, "dtls"));
+                Transport.SetRelayServerData(new RelayServerData(Answer(RelayConnector.JoinAsync(code)), "dtls"));
                 NM.NetworkConfig.ConnectionData = Wire.BuildConnectPayload(name, 3);
                 Assert.True(NM.StartClient());
                 Listen();
@@ -87,6 +90,7 @@ namespace WeTank.Tests
         {
             Game.Reset();
             Game.Click("HOST ONLINE");
+            Game.Until(() => GameFlow.InSession, 60f, "the lobby");
             var guest = new Peer();
             try
             {
@@ -106,31 +110,52 @@ namespace WeTank.Tests
             Game.Until(() => MatchClient.Phase == MatchPhase.Playing && guest.Lobby.Phase == MatchPhase.Playing, what: "the round on both");
         }
 
-        /// Types the code into the main menu's join field and presses JOIN; gives the statuses shown.
+        /// Types the code into the main menu's join field and presses JOIN; gives the statuses shown
+        /// until the services have answered (connecting to the host, or back on the main menu).
         static List<string> JoinWith(string code)
         {
             var field = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().First(f => f.name == "Join Code" && f.isActiveAndEnabled);
             Game.Click(field);
             Game.Type(code);
-            return Statuses(() => Game.Click("JOIN"));
+            return Statuses(() =>
+            {
+                Game.Click("JOIN");
+                Game.Until(() => GameFlow.State != FlowState.Connecting || Session.Status == "Connecting to the host...", 60f, "the services");
+            });
         }
 
-        /// The session statuses the connecting overlay is given while the action runs.
+        /// The statuses the connecting overlay shows, frame by frame, while the action runs, from a
+        /// player not signed in yet (as in a fresh process).
         static List<string> Statuses(Action act)
         {
-            var statuses = new List<string>();
-            Action<string> log = statuses.Add;
-            Session.StatusChanged += log;
+            if (UnityServices.State == ServicesInitializationState.Initialized) AuthenticationService.Instance.SignOut();
+            var status = UnityEngine.Object.FindObjectsOfType<TMP_Text>(true).First(t => t.name == "Status" && t.transform.root.name == "WeTank Connecting");
+            var shown = new List<string>();
+            UnityEngine.Events.UnityAction look = () => { if (status.isActiveAndEnabled && (shown.Count == 0 || shown[^1] != status.text)) shown.Add(status.text); };
+            Application.onBeforeRender += look;
             try { act(); }
-            finally { Session.StatusChanged -= log; }
-            return statuses;
+            finally { Application.onBeforeRender -= look; }
+            return shown;
+        }
+
+        /// A service call's answer: it comes back after a round trip, on the frame loop's thread.
+        static void Answer(Task task)
+        {
+            Game.Until(() => task.IsCompleted, 60f, "the service");
+            task.GetAwaiter().GetResult();
+        }
+
+        static T Answer<T>(Task<T> task)
+        {
+            Answer((Task)task);
+            return task.Result;
         }
 
         /// A live join code whose port nobody listens on: a host that never answers.
         static string UnansweredCode()
         {
-            RelayConnector.SignInAsync().Wait();
-            return RelayConnector.CreateAsync(3).Result.code;
+            Answer(RelayConnector.SignInAsync());
+            return Answer(RelayConnector.CreateAsync(3)).code;
         }
 
         /// Game time in quarter-second frames, for the 25 s connect deadline.
@@ -145,9 +170,10 @@ namespace WeTank.Tests
         public void HostOnlineSignsInCreatesTheGameShowsItsCodeThenHosting()
         {
             Game.Reset();
-            Assert.Equal(new[] { "Signing in...", "Creating your game..." }, Statuses(() => Game.Click("HOST ONLINE")));
+            var shown = Statuses(() => { Game.Click("HOST ONLINE"); Game.Until(() => GameFlow.InSession, 60f, "the lobby"); });
+            Assert.Equal(new[] { "Signing in...", "Creating your game..." }, shown);
             Assert.Matches("^[6789BCDFGHJKLMNPQRTW]{6}$", Session.JoinCode);
-            Assert.True(Game.Shows("JOIN CODE  " + Session.JoinCode));
+            Game.Until(() => Game.Shows("JOIN CODE  " + Session.JoinCode), what: "the lobby with the code");
             Game.Click("READY"); // the only human is ready: the round starts
             Game.Until(() => Game.Shows("HOSTING"), what: "HOSTING");
         }
@@ -291,7 +317,7 @@ namespace WeTank.Tests
         public void ACodeNobodyHostsSaysSoOnTheMainMenu()
         {
             Game.Reset();
-            JoinWith("ZZZZZZ");
+            Assert.Equal(new[] { "Signing in...", "Joining ZZZZZZ..." }, JoinWith("ZZZZZZ").Take(2));
             Game.Frames(5);
             Assert.Equal(FlowState.MainMenu, GameFlow.State);
             Assert.True(Game.Shows("No game found with that code. Check it and try again."));
@@ -309,6 +335,19 @@ namespace WeTank.Tests
             Assert.Equal(FlowState.MainMenu, GameFlow.State);
             Game.Until(() => Session.CanStartNewSession, what: "the menu ready again");
             Assert.False(Game.Shows("Couldn't connect"));
+
+            // CANCEL while signing in: the services' late answers are dropped and the menu stays.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(new[] { "Signing in..." }, Statuses(() =>
+            {
+                Game.Click("JOIN");
+                Game.Click("CANCEL");
+                Game.Until(() => clock.ElapsedMilliseconds > 1500, 60f, "the services' answers");
+            }));
+            Assert.Equal(FlowState.MainMenu, GameFlow.State);
+            Assert.Equal("", Session.Status);
+            Assert.True(Session.CanStartNewSession);
+            Assert.False(Game.Shows("Couldn't"));
 
             JoinWith(code);
             Coarse(24f);

@@ -1,5 +1,6 @@
 // Stand-in only (not a Unity API): the player loop that runs frames, the behaviour lifecycle and the destroy queue.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
@@ -21,6 +22,33 @@ namespace UnityEngine
         static readonly List<(Object obj, double at)> s_DestroyLater = new List<(Object, double)>();
         static readonly HashSet<Behaviour> s_Awoken = new HashSet<Behaviour>(), s_Started = new HashSet<Behaviour>(), s_EnableCalled = new HashSet<Behaviour>();
         static bool s_QuitPending;
+        static readonly MainThreadContext s_Context = new MainThreadContext();
+
+        // Like Unity's UnitySynchronizationContext: an await on the frame loop's thread continues there in a
+        // later frame; Post may come from any thread, Send runs at once on the main thread (else waits its turn).
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            internal readonly ConcurrentQueue<(SendOrPostCallback d, object state)> m_Queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
+            internal int m_Thread;
+            public override void Post(SendOrPostCallback d, object state) => m_Queue.Enqueue((d, state));
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (Environment.CurrentManagedThreadId == m_Thread) { d(state); return; }
+                using var done = new ManualResetEventSlim();
+                Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                done.Wait();
+            }
+            public override SynchronizationContext CreateCopy() => this;
+            // What was queued before this frame's turn; later posts wait for the next frame.
+            internal void Drain()
+            {
+                for (int n = m_Queue.Count; n > 0 && m_Queue.TryDequeue(out var w); n--)
+                {
+                    try { w.d(w.state); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+        }
 
         public static bool QuitRequested { get; private set; }
 
@@ -129,9 +157,12 @@ namespace UnityEngine
             }
         }
 
-        // One frame: input edges, Start, fixed steps, Update, coroutines, LateUpdate, canvases, before-render, end of frame, destroys.
+        // One frame: input edges, Start, fixed steps, Update, coroutines, awaits' continuations, LateUpdate, canvases,
+        // before-render, end of frame, destroys.
         public static void Step(float deltaTime)
         {
+            s_Context.m_Thread = Environment.CurrentManagedThreadId;
+            SynchronizationContext.SetSynchronizationContext(s_Context);
             Time.frameCount++;
             Time.s_UnscaledDelta = deltaTime;
             Time.s_Delta = Math.Min(deltaTime, Time.MaximumDeltaTime) * Time.timeScale;
@@ -152,6 +183,7 @@ namespace UnityEngine
             RunStarts();
             RunPhase(m => m.Update);
             Coroutine.Resume(Coroutine.Wait.Frame);
+            s_Context.Drain();
             RunPhase(m => m.LateUpdate);
             Canvas.SendWillRenderCanvases();
             Application.InvokeBeforeRender();
