@@ -24,7 +24,7 @@ namespace WeTank
             TryBuild("connecting overlay", () => ConnectingOverlay.Create());
         }
 
-        static void TryBuild(string what, System.Action build)
+        internal static void TryBuild(string what, System.Action build)
         {
             try { build(); }
             catch (System.Exception e)
