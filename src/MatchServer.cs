@@ -236,9 +236,7 @@ namespace WeTank
 
         public static void OnFire(ulong sender, FireEvent fire)
         {
-            var seat = Find(fire.ShooterId);
-            if (!s_Running || s_Phase != MatchPhase.Playing || seat == null || seat.Entry.ClientId != sender
-                || !seat.Entry.Alive) return;
+            if (LiveInPlay(fire.ShooterId, sender) == null) return;
             var bullets = BulletSystem.Instance;
             if (bullets != null && bullets.CountOf(fire.ShooterId) >= TankGun.MaxLive) return;
             if (sender != Session.LocalClientId) fire.Age += Session.OneWayLatencyTo(sender);
@@ -252,17 +250,15 @@ namespace WeTank
         /// alive and unprotected, and the shooter is still in the match.</summary>
         public static void OnHit(ulong sender, HitReport hit)
         {
-            var victim = Find(hit.VictimId);
-            if (!s_Running || s_Phase != MatchPhase.Playing || victim == null || victim.Entry.ClientId != sender
-                || !victim.Entry.Alive || Time.time < victim.ProtectedUntil || Find(hit.ShooterId) == null) return;
+            var victim = LiveInPlay(hit.VictimId, sender);
+            if (victim == null || Time.time < victim.ProtectedUntil || Find(hit.ShooterId) == null) return;
             Kill(victim, hit.ShooterId, hit.ShotId, hit.Position);
         }
 
         public static void OnDropBomb(ulong sender, BombDrop drop)
         {
-            var seat = Find(drop.OwnerId);
-            if (!s_Running || s_Phase != MatchPhase.Playing || seat == null || seat.Entry.ClientId != sender
-                || !seat.Entry.Alive) return;
+            var seat = LiveInPlay(drop.OwnerId, sender);
+            if (seat == null) return;
             var bombs = BombSystem.Instance;
             if (bombs != null && bombs.CountOf(drop.OwnerId) >= TankBomber.MaxLive) return;
             drop.ColorIndex = seat.Entry.ColorIndex;
@@ -276,9 +272,7 @@ namespace WeTank
         /// <summary>An armed bomb set off by a live tank that the sender drives blasts.</summary>
         public static void OnBombTrigger(ulong sender, BombTrigger trigger)
         {
-            var triggerer = Find(trigger.TriggererId);
-            if (!s_Running || s_Phase != MatchPhase.Playing || triggerer == null || triggerer.Entry.ClientId != sender
-                || !triggerer.Entry.Alive) return;
+            if (LiveInPlay(trigger.TriggererId, sender) == null) return;
             var bomb = BombSystem.Instance != null ? BombSystem.Instance.Find(trigger.OwnerId, trigger.BombId) : null;
             if (bomb == null || !bomb.Armed) return;
             Detonate(bomb.Owner, bomb.Id, bomb.Position, fizzle: false);
@@ -429,6 +423,13 @@ namespace WeTank
         {
             foreach (var seat in s_Seats) if (seat.Entry.ActorId == actorId) return seat;
             return null;
+        }
+
+        /// <summary>The seat of a live tank that the sender drives, while a round is being played; else null.</summary>
+        static Seat LiveInPlay(int actorId, ulong sender)
+        {
+            var seat = s_Running && s_Phase == MatchPhase.Playing ? Find(actorId) : null;
+            return seat != null && seat.Entry.ClientId == sender && seat.Entry.Alive ? seat : null;
         }
 
         static Seat FindHuman(ulong clientId)
