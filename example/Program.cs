@@ -2,7 +2,7 @@
 // engine stand-in and run its frame loop in real time until the game quits. The command line is
 // passed on as it is (the game reads -name and -autopilot itself).
 // With no window, the player's keyboard, mouse and screen are lines on the console (see README):
-//   key KEY | hold KEY | release KEY | type TEXT | click LABEL | click X Y | rclick X Y | screen
+//   key KEY | hold KEY | release KEY | type TEXT | click LABEL | click X Y | rclick X Y | move X Y | screen
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,8 +46,9 @@ sealed class ConsoleInput : MonoBehaviour
             case "type": m_Steps.Enqueue(() => Input.TypeText(arg)); break;
             case "click": Click(arg, 0); break;
             case "rclick": Click(arg, 1); break;
+            case "move": Move(arg); break;
             case "screen": m_Steps.Enqueue(PrintScreen); break;
-            default: Debug.Log("[Console] key KEY | hold KEY | release KEY | type TEXT | click LABEL | click X Y | rclick X Y | screen"); break;
+            default: Debug.Log("[Console] key KEY | hold KEY | release KEY | type TEXT | click LABEL | click X Y | rclick X Y | move X Y | screen"); break;
         }
     }
 
@@ -59,18 +60,25 @@ sealed class ConsoleInput : MonoBehaviour
 
     void Click(string where, int button)
     {
+        if (!Move(where)) return;
+        m_Steps.Enqueue(() => Input.SetMouseButton(button, true));
+        m_Steps.Enqueue(() => Input.SetMouseButton(button, false));
+    }
+
+    /// The pointer moves to X Y or to the shown button LABEL, no button pressed; false when there is no such button.
+    bool Move(string where)
+    {
         string[] xy = where.Split(' ');
         Vector2 point;
         if (xy.Length == 2 && float.TryParse(xy[0], out float x) && float.TryParse(xy[1], out float y)) point = new Vector2(x, y);
         else
         {
             var target = Shown<Button>().LastOrDefault(b => string.Equals(Label(b), where, System.StringComparison.OrdinalIgnoreCase));
-            if (target == null) { Debug.Log("[Console] No button " + where); return; }
+            if (target == null) { Debug.Log("[Console] No button " + where); return false; }
             point = Centre(target);
         }
         m_Steps.Enqueue(() => Input.SetMousePosition(point));
-        m_Steps.Enqueue(() => Input.SetMouseButton(button, true));
-        m_Steps.Enqueue(() => Input.SetMouseButton(button, false));
+        return true;
     }
 
     /// What a screen would show: each text and button with its place (pixels from the bottom left).

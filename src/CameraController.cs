@@ -6,7 +6,7 @@ namespace WeTank
     /// <summary>
     /// The main camera's driver. Places the camera every LateUpdate for the current view around the
     /// local tank (or a slow orbit over the arena when there is none, as behind the main menu), runs the
-    /// bird's-eye peek and reads the view keys. In VR the player is placed through <see cref="XrRig.Place"/>
+    /// bird's-eye peek and reads the view keys and the middle-drag look. In VR the player is placed through <see cref="XrRig.Place"/>
     /// instead, since the rig owns the camera there.
     /// </summary>
     public sealed class CameraController : MonoBehaviour
@@ -20,6 +20,8 @@ namespace WeTank
         const float ChaseBack = 7.5f, ChaseUp = 4.2f, ChaseLookAhead = 4f, ChaseYawFollow = 6f;
         const float IsoDistance = 26f, FollowHeight = 24f;
         const float OrbitDegreesPerSecond = 4f;
+        /// <summary>How far a middle drag turns the view for each pixel the mouse moves sideways.</summary>
+        const float LookDegreesPerPixel = 0.3f;
         /// <summary>The standing eye height that a VR player's size is scaled to in the high views.</summary>
         const float VrEyeHeight = 1.6f;
         /// <summary>A placement that jumps this far in a frame (a respawn) is hidden by a blink in VR.</summary>
@@ -47,6 +49,10 @@ namespace WeTank
         Quaternion m_FromRot = Quaternion.identity;
         float m_ChaseYaw;
         float m_OrbitAngle;
+        /// <summary>The middle-drag look, in degrees around the tank; eases back to 0 once let go.</summary>
+        float m_LookYaw;
+        bool m_Looking;
+        float m_LookMouseX;
         Vector3 m_LastVrEye;
 
         public CameraView View { get; private set; }
@@ -142,6 +148,15 @@ namespace WeTank
                 if (m_Charge <= 0f) EndPeek();
             }
             else m_Charge = Mathf.Min(1f, m_Charge + dt / RechargeSeconds);
+
+            // A middle drag turns the view around the tank (not the peek, nor VR, where the head looks);
+            // let go and the view swings back to its own direction.
+            bool look = hud && !InputGate.GameplayBlocked && !XrRig.IsActive && Input.GetMouseButton(2);
+            float mouseX = Input.mousePosition.x;
+            if (look && m_Looking) m_LookYaw = Mathf.DeltaAngle(0f, m_LookYaw + (mouseX - m_LookMouseX) * LookDegreesPerPixel);
+            else if (!look) m_LookYaw = Mathf.LerpAngle(m_LookYaw, 0f, 1f - Mathf.Exp(-ChaseYawFollow * dt));
+            m_Looking = look;
+            m_LookMouseX = mouseX;
         }
 
         void LateUpdate()
@@ -215,11 +230,11 @@ namespace WeTank
                 case CameraView.Cockpit:
                     // The eye is in the tank root's space (the model is aligned with the root).
                     pos = tt.TransformPoint(TankVisuals.TryGetCockpitEye(out Vector3 eye) ? eye : s_FallbackEye);
-                    rot = Quaternion.Euler(6f, tankYaw, 0f);
+                    rot = Quaternion.Euler(6f, tankYaw + m_LookYaw, 0f);
                     yaw = tankYaw;
                     return;
                 case CameraView.Isometric:
-                    rot = Quaternion.Euler(35f, 45f, 0f);
+                    rot = Quaternion.Euler(35f, 45f + m_LookYaw, 0f);
                     pos = at - rot * Vector3.forward * IsoDistance;
                     yaw = 45f;
                     return;
@@ -242,7 +257,7 @@ namespace WeTank
                 }
                 default:
                 {
-                    var behind = Quaternion.Euler(0f, m_ChaseYaw, 0f);
+                    var behind = Quaternion.Euler(0f, m_ChaseYaw + m_LookYaw, 0f);
                     pos = at + behind * new Vector3(0f, ChaseUp, -ChaseBack);
                     rot = Quaternion.LookRotation(at + behind * new Vector3(0f, 1f, ChaseLookAhead) - pos);
                     yaw = m_ChaseYaw;

@@ -154,6 +154,22 @@ namespace WeTank.Tests
         }
 
         [Fact]
+        public void MiddleDragTurnsTheViewAndLetGoBringsItBack()
+        {
+            Practice();
+            // The chase camera's look, in degrees to the right of the tank's heading.
+            float Turned() => Mathf.DeltaAngle(Me.transform.eulerAngles.y, Quaternion.LookRotation(CamT.forward).eulerAngles.y);
+            Assert.InRange(Turned(), -10f, 10f);
+            Input.SetMousePosition(new Vector2(960f, 540f));
+            Press(KeyCode.Mouse2, true, 0.2f);
+            Input.SetMousePosition(new Vector2(1260f, 540f));
+            Game.Seconds(1f);
+            Assert.InRange(Turned(), 75f, 105f);
+            Press(KeyCode.Mouse2, false, 2f);
+            Assert.InRange(Turned(), -10f, 10f);
+        }
+
+        [Fact]
         public void PeekAndViewKeysHeldBackByMenusAndLobby()
         {
             Lobby();
