@@ -13,10 +13,12 @@ namespace WeTank
     {
         /// <summary>
         /// -1 means no baseline was captured (VR was already active or there was no camera), and
-        /// the VR-stop check then skips the mask comparison.
+        /// the VR-stop check then skips the mask comparison. Without a baseline it skips the parent
+        /// comparison too.
         /// </summary>
         static int s_CameraMaskBefore = -1;
         static Transform s_CameraParentBefore;
+        static bool s_CameraParentCaptured;
 
         public static IEnumerator Run(AutoPilot pilot)
         {
@@ -25,6 +27,7 @@ namespace WeTank
             {
                 s_CameraMaskBefore = SceneRefs.MainCamera.cullingMask;
                 s_CameraParentBefore = SceneRefs.MainCamera.transform.parent;
+                s_CameraParentCaptured = true;
             }
 
             // Waits for a live round with a local tank, since every later check drives the camera
@@ -205,9 +208,9 @@ namespace WeTank
                         worldCanvases++;
                 }
 
-                // The camera counts as restored when it is back under its earlier parent with no
-                // VR children left, and its mask matches the earlier one if one was recorded.
-                bool camRestored = null != vrCam && vrCam.transform.parent == s_CameraParentBefore
+                // The camera counts as restored when it is back under its earlier parent (if one was
+                // recorded) with no VR children left, and its mask matches the earlier one if one was recorded.
+                bool camRestored = null != vrCam && (!s_CameraParentCaptured || vrCam.transform.parent == s_CameraParentBefore)
                     && vrCam.transform.childCount == 0 && (-1 == s_CameraMaskBefore || vrCam.cullingMask == s_CameraMaskBefore);
                 Log($"vr-stop ok={!XrRig.IsActive && 0 == worldCanvases && camRestored} " +
                     $"overlay={overlayCanvases} world={worldCanvases} " +

@@ -420,8 +420,7 @@ namespace WeTank
         internal void ExitVr()
         {
             m_InVr = false;
-            IsGrabbed = false;
-            SetVrHover(false);
+            SetVrGrabbed(false);
             // Forces LateUpdate to lay out and clamp again on the next desktop frame.
             m_LastRootSize = new Vector2(-1f, -1f);
             ApplyDesktopLayout();

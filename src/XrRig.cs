@@ -188,6 +188,7 @@ namespace WeTank
 
             cam.stereoTargetEye = StereoTargetEyeMask.Both;
             cam.farClipPlane = Mathf.Max(MinFar, m_CameraFar);
+            cam.nearClipPlane = NearMeters * m_Scale;
             // The UI layer is drawn by its own camera, on top of the scene.
             cam.cullingMask &= ~(1 << UiLayer);
 
@@ -531,6 +532,7 @@ namespace WeTank
                 // A panel hit only wins when nearer than the UI hit or the laser's reach, so a
                 // panel behind a widget stays unhovered.
                 if (panel != null && pd < rayLength) { rayLength = pd; clicking = true; }
+                else panel = null;
             }
             if (m_Hovered != panel)
             {

@@ -81,7 +81,8 @@ namespace WeTank
                 s_Module = system.GetComponent<BaseInputModule>();
                 if (s_Module != null)
                 {
-                    s_Input = system.GetComponent<XrPointerInput>() ?? system.gameObject.AddComponent<XrPointerInput>();
+                    s_Input = system.GetComponent<XrPointerInput>();
+                    if (s_Input == null) s_Input = system.gameObject.AddComponent<XrPointerInput>();
                     // The override has the module read the laser pointer in place of the mouse
                     // until ExitVr clears it.
                     s_Module.inputOverride = s_Input;

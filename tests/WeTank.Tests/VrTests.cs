@@ -326,6 +326,22 @@ namespace WeTank.Tests
         }, on: false);
 
         [Fact]
+        public void VrTurnedOnInTheLobbyBringsTheNearPlaneIn() => Headset(() =>
+        {
+            Game.Click("PRACTICE VS BOTS");
+            Game.Until(() => GameFlow.InSession && Game.Shows("READY"), 5f, "the lobby");
+            Game.Key(KeyCode.Escape);
+            Game.Click("SETTINGS");
+            Game.Click(Named<Button>("VR Toggle"));
+            Game.Until(() => XrRig.IsActive, 5f, "VR on");
+            Game.Frames(2);
+            // The lobby's tank places the player at their own size, and the near plane at 5 cm keeps
+            // the hands and close panels from being clipped.
+            Assert.Equal(1f, XrRig.Scale);
+            Assert.Equal(0.05f, SceneRefs.MainCamera.nearClipPlane, 3);
+        }, on: false);
+
+        [Fact]
         public void TheUnattendedRunWithAHeadsetPlaysInVr()
         {
             // The example host, built beside the tests by the solution.
