@@ -120,7 +120,8 @@ namespace WeTank
             float flexibleWidth = -1f, float flexibleHeight = -1f)
         {
             var go = target.gameObject;
-            var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
+            var le = go.GetComponent<LayoutElement>();
+            if (le == null) le = go.AddComponent<LayoutElement>();
             var rt = (RectTransform)go.transform;
             if (preferredWidth >= 0f) { le.preferredWidth = preferredWidth; rt.sizeDelta = new Vector2(preferredWidth, rt.sizeDelta.y); }
             if (preferredHeight >= 0f) { le.preferredHeight = preferredHeight; rt.sizeDelta = new Vector2(rt.sizeDelta.x, preferredHeight); }
@@ -162,7 +163,8 @@ namespace WeTank
         public static void FitContent(Component target, bool vertical = true)
         {
             var go = target.gameObject;
-            var fitter = go.GetComponent<ContentSizeFitter>() ?? go.AddComponent<ContentSizeFitter>();
+            var fitter = go.GetComponent<ContentSizeFitter>();
+            if (fitter == null) fitter = go.AddComponent<ContentSizeFitter>();
             if (vertical) fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             else fitter.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
         }
