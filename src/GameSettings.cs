@@ -10,7 +10,7 @@ namespace WeTank
     public static class GameSettings
     {
         /// <summary>The name field's character limit (MainMenuScreen), so a name always fits it.</summary>
-        const int MaxNameLength = 12;
+        internal const int MaxNameLength = 12;
         const string DefaultName = "Player";
 
         const string NameKey = "wtt.name";

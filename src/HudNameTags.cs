@@ -319,8 +319,7 @@ namespace WeTank
             if (tag.World == null)
             {
                 var go = new GameObject("VR " + tag.Go.name, typeof(RectTransform));
-                // Layer 5 is Unity's built-in UI layer.
-                go.layer = 5;
+                go.layer = XrRig.UiLayer;
                 Object.DontDestroyOnLoad(go);
                 var canvas = go.AddComponent<Canvas>();
                 canvas.renderMode = RenderMode.WorldSpace;

@@ -394,13 +394,13 @@ namespace WeTank
         {
             // For 5 pips this gives 4 * 40 + 28 + 40 = 228 pt: the pip strip plus a 20 pt margin
             // on each side.
-            return (Mathf.Max(1, 5) - 1) * 40f + 28f + 40f;
+            return (Mathf.Max(1, TankGun.MaxLive) - 1) * 40f + 28f + 40f;
         }
 
         private static float BombsWidth()
         {
             // Wide enough for the key hint beneath the icons. Matches BuildBombs().
-            return Mathf.Max((Mathf.Max(1, 2) - 1) * 44f + 36f + 40f, 120f);
+            return Mathf.Max((Mathf.Max(1, TankBomber.MaxLive) - 1) * 44f + 36f + 40f, 120f);
         }
 
         private void BuildLoadout()
@@ -432,7 +432,7 @@ namespace WeTank
 
         private void BuildAmmo(RectTransform parent, float width)
         {
-            int count = Mathf.Max(1, 5);
+            int count = Mathf.Max(1, TankGun.MaxLive);
             float stripW = (count - 1) * 40f + 28f;
             m_Ammo = UIKit.Rect("Ammo", parent);
             UIKit.Place(m_Ammo, Vector2.zero, Vector2.zero, Vector2.zero,
@@ -475,7 +475,7 @@ namespace WeTank
 
         private void BuildBombs(RectTransform parent, float left, float width)
         {
-            int count = Mathf.Max(1, 2);
+            int count = Mathf.Max(1, TankBomber.MaxLive);
             m_Bombs = UIKit.Rect("Bombs", parent);
             UIKit.Place(m_Bombs, Vector2.zero, Vector2.zero, new Vector2(left, 0f), new Vector2(width, 76f));
 
@@ -508,7 +508,7 @@ namespace WeTank
         private void BuildViewLabel()
         {
             // Bottom-left: the current camera view, the bird's-eye meter and the key hints.
-            m_ViewLabels = new string[5];
+            m_ViewLabels = new string[CameraViews.Count];
             for (int i = 0; i < m_ViewLabels.Length; i++) m_ViewLabels[i] = "VIEW: " + CameraViews.Label((CameraView)i).ToUpperInvariant();
             m_ViewPanel = Panel("view", "Camera", Vector2.zero, new Vector2(24f, 24f),
                 new Vector2(ViewWidth, ViewHeight), -32f, -24f, 1.3f);
@@ -659,7 +659,7 @@ namespace WeTank
                     : null;
 
                 // A bomb kill gets a small BOMB tag after the victim's name.
-                bool viaBomb = (kill.ShotId & 32768) != 0;
+                bool viaBomb = (kill.ShotId & MatchServer.BombKillBit) != 0;
                 string fromTag = viaBomb ? "  <size=80%><color=#FFC21A>BOMB</color></size>" : "";
                 string line = hasShooter
                     ? shooter + "  " + m_Separator + "  " + victim + fromTag
@@ -870,7 +870,7 @@ namespace WeTank
         private void RefreshScoreboard()
         {
             var lobby = MatchClient.Lobby;
-            int limit = lobby != null ? lobby.ScoreLimit : 5;
+            int limit = lobby != null ? lobby.ScoreLimit : MatchServer.ScoreLimit;
             if (limit != m_HeaderLimit)
             {
                 m_HeaderLimit = limit;
@@ -1088,7 +1088,7 @@ namespace WeTank
             // passed since it. Example: killed at t = 10.0, at t = 11.23 this gives ceil(1.27 *
             // 10) = 13 tenths; at t = 12.6 it is 0; from t = 22.5 on it is -1.
             int tenths = m_LocalKillTime >= 0f && now - m_LocalKillTime < 12.5f
-                ? Mathf.CeilToInt(Mathf.Max(0f, m_LocalKillTime + 2.5f - now) * 10f)
+                ? Mathf.CeilToInt(Mathf.Max(0f, m_LocalKillTime + MatchServer.RespawnDelay - now) * 10f)
                 : -1;
             if (tenths != m_DeathTenths)
             {
@@ -1125,7 +1125,7 @@ namespace WeTank
             int count = m_Pips.Length;
             // Five pips is the fixed clip size, and every bullet still live in the world holds a
             // pip back. Example: 2 live bullets leave 3 yellow pips.
-            int available = Mathf.Clamp(5 - gun.LiveBullets, 0, count);
+            int available = Mathf.Clamp(TankGun.MaxLive - gun.LiveBullets, 0, count);
             if (available != m_ShownAvailable)
             {
                 m_ShownAvailable = available;
@@ -1137,7 +1137,7 @@ namespace WeTank
             // The fill is the share of a 0.5 s cooldown already done, and it stays capped at 99
             // until the cooldown reaches zero, so the fill turns green only when the gun is ready.
             // Example: 0.2 s remaining gives 60.
-            int ready = remaining <= 0f ? 100 : Mathf.Clamp(Mathf.RoundToInt((1f - remaining / 0.5f) * 100f), 0, 99);
+            int ready = remaining <= 0f ? 100 : Mathf.Clamp(Mathf.RoundToInt((1f - remaining / TankGun.Cooldown) * 100f), 0, 99);
             if (ready != m_ShownReady)
             {
                 m_ShownReady = ready;
@@ -1162,7 +1162,7 @@ namespace WeTank
             int count = m_BombPips.Length;
             // Two bombs is the fixed allowance, and a bomb still live in the world holds back its
             // icon.
-            int available = Mathf.Clamp(2 - bomber.LiveBombs, 0, count);
+            int available = Mathf.Clamp(TankBomber.MaxLive - bomber.LiveBombs, 0, count);
             // The colour index is floored at 0 before it is passed to Palette.Get.
             int color = Mathf.Max(0, local.ColorIndex);
             bool ready = bomber.CooldownRemaining <= 0f;
@@ -1316,12 +1316,12 @@ namespace WeTank
             // Rebuilt only when something marked the board dirty.
             m_BoardDirty = false;
             var lobby = MatchClient.Lobby;
-            int limit = lobby != null ? lobby.ScoreLimit : 5;
+            int limit = lobby != null ? lobby.ScoreLimit : MatchServer.ScoreLimit;
             if (limit != m_BoardLimit)
             {
                 m_BoardLimit = limit;
-                // Singular and plural wording. The 5 default matches RefreshScoreboard's when
-                // there is no lobby.
+                // Singular and plural wording. The default matches RefreshScoreboard's when there
+                // is no lobby.
                 m_BoardSub.text = "First to " + HudStyle.Number(limit) + (limit == 1 ? " kill wins" : " kills wins");
             }
             HudSort.Fill(m_Sorted, HudSort.Standings);

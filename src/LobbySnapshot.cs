@@ -12,7 +12,7 @@ namespace WeTank
         public MatchPhase Phase = MatchPhase.Lobby;
         /// <summary>Seconds left in the phase when the snapshot was made (0 for untimed phases).</summary>
         public float SecondsLeft;
-        public int ScoreLimit = 5;
+        public int ScoreLimit = MatchServer.ScoreLimit;
         /// <summary>-1 until someone reaches the score limit.</summary>
         public int WinnerId = -1;
 

@@ -178,7 +178,7 @@ namespace WeTank
             UIKit.Size(nameRow, preferredHeight: 72f);
             UIKit.Size(MenuWidgets.Label(nameRow, "YOUR TANK", 40f, UIKit.TextDark,
                 TextAlignmentOptions.Left, "Label"), 190f, 72f);
-            m_NameInput = UIKit.Input(nameRow, "Your name", 12, 504f, 72f, 36f, "Name Input");
+            m_NameInput = UIKit.Input(nameRow, "Your name", GameSettings.MaxNameLength, 504f, 72f, 36f, "Name Input");
             MenuWidgets.SetupNameInput(m_NameInput);
             m_NameInput.onEndEdit.AddListener(OnNameEdited);
 

@@ -147,7 +147,7 @@ namespace WeTank
             var tank = ActorRegistry.Get(kill.VictimId);
             if (tank != null) tank.SetAlive(false);
             // A shot that killed is spent everywhere (bomb kills carry bit 15 and no shot).
-            if ((kill.ShotId & 0x8000) == 0 && BulletSystem.Instance != null)
+            if ((kill.ShotId & MatchServer.BombKillBit) == 0 && BulletSystem.Instance != null)
                 BulletSystem.Instance.Remove(kill.ShooterId, kill.ShotId);
             Sfx.Play(SfxId.Explode, kill.Position);
             if (kill.VictimId == LocalActorId) XrInput.Rumble(1f, 0.4f);

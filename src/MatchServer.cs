@@ -20,7 +20,7 @@ namespace WeTank
         public const float RoundOverSeconds = 8f;
         public const float RespawnDelay = 2.5f;
         public const float SpawnProtection = 3f;
-        const ushort BombKillBit = 0x8000;
+        internal const ushort BombKillBit = 0x8000;
 
         /// <summary>A seat with what only the server keeps about it.</summary>
         sealed class Seat

@@ -13,7 +13,7 @@ namespace WeTank
         public const float ReverseSpeed = 3.5f;
         public const float Acceleration = 14f;
         public const float TurnSpeed = 110f;    // degrees per second at full turn
-        const float EdgeMargin = 1f;
+        internal const float EdgeMargin = 1f;
 
         readonly TankActor m_Tank;
 

@@ -243,9 +243,9 @@ namespace WeTank
         private static Vector3 ClampToArena(Vector3 p)
         {
             Rect area = SceneRefs.PlayArea;
-            // The clamp keeps a 1-unit margin inside the play area. Rect.y holds world Z.
-            p.x = Mathf.Clamp(p.x, area.xMin + 1f, area.xMax - 1f);
-            p.z = Mathf.Clamp(p.z, area.yMin + 1f, area.yMax - 1f);
+            // The clamp keeps the motor's edge margin inside the play area. Rect.y holds world Z.
+            p.x = Mathf.Clamp(p.x, area.xMin + TankMotor.EdgeMargin, area.xMax - TankMotor.EdgeMargin);
+            p.z = Mathf.Clamp(p.z, area.yMin + TankMotor.EdgeMargin, area.yMax - TankMotor.EdgeMargin);
             return p;
         }
 
