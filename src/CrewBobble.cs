@@ -223,10 +223,10 @@ namespace WeTank
 
         public static void OnShot(Vector3 muzzle, Vector3 direction)
         {
-            CrewBobble crew = Nearest(muzzle, ShotRange, ShotRange + 4f);
+            CrewBobble crew = Nearest(muzzle, ShotRange, 9f);
             if (crew != null)
                 crew.Kick(new Vector3(-110f * crew.m_Facing,
-                    FxRandom.Range(-30f, MaxAngle), FxRandom.Range(-40f, 40f)));
+                    FxRandom.Range(-30f, 30f), FxRandom.Range(-40f, 40f)));
         }
 
         public static void OnBombDropped(Vector3 position)
@@ -235,7 +235,7 @@ namespace WeTank
             // dropped.
             CrewBobble crew = Nearest(position, BombRange, -4f);
             if (crew != null)
-                crew.Kick(new Vector3(Stiffness * crew.m_Facing, 0f, FxRandom.Range(-45f, 45f)));
+                crew.Kick(new Vector3(90f * crew.m_Facing, 0f, FxRandom.Range(-45f, 45f)));
         }
 
         static CrewBobble Nearest(Vector3 point, float range, float forward)

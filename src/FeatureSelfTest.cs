@@ -48,7 +48,7 @@ namespace WeTank
             var crew = TankVisuals.FindDeep(me.transform, "Crew");
             Log($"setup model={TankVisuals.Available} crew={null != crew} vr={XrRig.IsActive} view={cc.View} panels={HudPanel.All.Count}");
 
-            // A. Follow + the crew at their boards.
+            // A. Chase + the crew at their boards.
             cc.SetView(CameraView.Chase, true);
             yield return new WaitForSeconds(1.2f);
             pilot.Shot("chase");
@@ -90,9 +90,9 @@ namespace WeTank
             yield return null;
             Log($"peek-hold ok={heldOn && !cc.BirdsEyeActive}");
 
-            // Passing false asks for a view that is not kept; the check passes only if the view
+            // Overview cannot be chosen, so SetView ignores it; the check passes only if the view
             // then differs from the one requested.
-            cc.SetView(CameraView.Overview, false); // not keepable
+            cc.SetView(CameraView.Overview, false);
             yield return null;
             Log($"overview-not-keepable ok={CameraView.Overview != cc.View} view={cc.View}");
             cc.SetView(CameraView.Follow, false); // follow is not a keepable view either
@@ -121,7 +121,7 @@ namespace WeTank
             cc.SetView(CameraView.Chase, true);
             yield return new WaitForSeconds(0.8f);
 
-            // D. HUD layout editor (desktop only).
+            // D. HUD panel move: the layout editor on the desktop, a direct pose in VR.
             HudPanel minimap = null;
             foreach (var p in HudPanel.All)
                 if ("minimap" == p.Id)
@@ -222,8 +222,8 @@ namespace WeTank
                 yield return null;
                 XrSession.Start();
                 // Gives VR up to ten seconds to come back up before the restart result is logged.
-                float until2 = Time.unscaledTime + 10f;
-                while (!XrRig.IsActive && Time.unscaledTime < until2)
+                float restartUntil = Time.unscaledTime + 10f;
+                while (!XrRig.IsActive && Time.unscaledTime < restartUntil)
                     yield return null;
                 yield return new WaitForSeconds(1f);
                 Log($"vr-restart ok={XrRig.IsActive} status={XrSession.Current}");

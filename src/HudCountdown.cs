@@ -47,7 +47,7 @@ namespace WeTank
             m_NumberGroup.blocksRaycasts = false;
             m_NumberGroup.interactable = false;
             UIKit.Place(UIKit.Title(m_NumberRoot, "GET READY!", 64, Color.white,
-                    TextAlignmentOptions.Center, GoPopSeconds, "Get Ready").rectTransform,
+                    TextAlignmentOptions.Center, 0.25f, "Get Ready").rectTransform,
                 new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(0, 250), new Vector2(1000, 90));
             m_Number = UIKit.Title(m_NumberRoot, "3", 300, UIKit.Yellow, TextAlignmentOptions.Center, 0.3f, "Number");
             m_NumberRt = m_Number.rectTransform;

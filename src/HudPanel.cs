@@ -188,8 +188,7 @@ namespace WeTank
         {
             // Moving the anchors must not move the frame: the rectangle
             // is kept and only re-based on its own center.
-            var center = CenterFraction();
-            Frame.anchorMin = Frame.anchorMax = center;
+            Frame.anchorMin = Frame.anchorMax = CenterFraction();
             Frame.pivot = new Vector2(0.5f, 0.5f);
             Frame.anchoredPosition = Vector2.zero;
         }

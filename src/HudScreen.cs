@@ -369,9 +369,8 @@ namespace WeTank
             band.raycastTarget = false;
             UIKit.Stretch(band.rectTransform, 0f, 0f, 0f, 0f);
 
-            var title = UIKit.Title(m_DeathRoot, "DESTROYED!", 130f, UIKit.Red,
-                TextAlignmentOptions.Center, 0.25f, "Destroyed");
-            m_DeathTitle = title.rectTransform;
+            m_DeathTitle = UIKit.Title(m_DeathRoot, "DESTROYED!", 130f, UIKit.Red,
+                TextAlignmentOptions.Center, 0.25f, "Destroyed").rectTransform;
             UIKit.Place(m_DeathTitle, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                 new Vector2(0f, 48f), new Vector2(1400f, 150f));
 
@@ -513,8 +512,7 @@ namespace WeTank
             m_ViewPanel = Panel("view", "Camera", Vector2.zero, new Vector2(24f, 24f),
                 new Vector2(ViewWidth, ViewHeight), -32f, -24f, 1.3f);
             var vf = m_ViewPanel.Frame;
-            var box = HudStyle.Pill(vf, s_PillColor, 16, "Background");
-            UIKit.Stretch(box.rectTransform, 0f, 0f, 0f, 0f);
+            UIKit.Stretch(HudStyle.Pill(vf, s_PillColor, 16, "Background").rectTransform, 0f, 0f, 0f, 0f);
             m_ViewText = UIKit.Title(vf, "", 30f, Color.white, TextAlignmentOptions.Left,
                 0.22f, "View");
             // The 68 pt bottom inset keeps the label clear of the two hint lines beneath it.
@@ -557,8 +555,7 @@ namespace WeTank
             m_NetPanel = Panel("net", "Network", new Vector2(1f, 0f), new Vector2(-24f, 24f),
                 new Vector2(PeekMeterWidth, 52f), 34f, -30f, 1.3f);
             var nf = m_NetPanel.Frame;
-            var box = HudStyle.Pill(nf, s_PillColor, 16, "Background");
-            UIKit.Stretch(box.rectTransform, 0f, 0f, 0f, 0f);
+            UIKit.Stretch(HudStyle.Pill(nf, s_PillColor, 16, "Background").rectTransform, 0f, 0f, 0f, 0f);
             m_NetText = UIKit.Title(nf, "", 30f, Color.white, TextAlignmentOptions.Center,
                 0.22f, "Status");
             // ChipSpacing is used here only as the 10 pt side inset.

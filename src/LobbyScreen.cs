@@ -121,8 +121,7 @@ namespace WeTank
             var lobby = MatchClient.Lobby;
             var players = lobby != null ? lobby.Players : null;
             int count = players != null ? players.Count : 0;
-            int localId = MatchClient.LocalActorId;
-            PlayerEntry me = lobby != null ? lobby.Find(localId) : null;
+            PlayerEntry me = lobby != null ? lobby.Find(MatchClient.LocalActorId) : null;
 
             m_Colors.ClearTaken();
             for (int i = 0; i < count; i++)

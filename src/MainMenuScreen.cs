@@ -121,8 +121,7 @@ namespace WeTank
 
             // One tall panel on the left of the screen; FitPanel() shrinks
             // it uniformly when the window is shorter than it.
-            var panelImage = UIKit.Panel(root, UIKit.Cream, 36, 6f, true, "Menu Panel");
-            m_Panel = panelImage.rectTransform;
+            m_Panel = UIKit.Panel(root, UIKit.Cream, 36, 6f, true, "Menu Panel").rectTransform;
             UIKit.Place(m_Panel, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
                 new Vector2(Margin, 0f), new Vector2(PanelWidth, 1000f));
             UIKit.VBox(m_Panel, 10f, new RectOffset(28, 28, 20, 16),
@@ -334,8 +333,7 @@ namespace WeTank
 
         void BuildErrorBanner(RectTransform parent)
         {
-            var bannerImage = UIKit.Panel(parent, UIKit.Red, 26, 5f, true, "Error Banner");
-            m_Error = bannerImage.rectTransform;
+            m_Error = UIKit.Panel(parent, UIKit.Red, 26, 5f, true, "Error Banner").rectTransform;
             UIKit.Place(m_Error, new Vector2(1f, 1f), new Vector2(1f, 1f),
                 new Vector2(-40f, -40f), new Vector2(ErrorWidth, 96f));
             UIKit.HBox(m_Error, 16f, new RectOffset(18, 16, 16, 18),

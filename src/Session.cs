@@ -441,36 +441,11 @@ namespace WeTank
                             break;
                         }
                         case MsgType.Ready: MatchServer.OnReady(sender, Wire.ReadBool(ref reader)); break;
-                        case MsgType.State:
-                        {
-                            var s = Wire.ReadTankState(ref reader);
-                            MatchServer.OnState(sender, s);
-                            break;
-                        }
-                        case MsgType.Fire:
-                        {
-                            var f = Wire.ReadFire(ref reader);
-                            MatchServer.OnFire(sender, f);
-                            break;
-                        }
-                        case MsgType.Hit:
-                        {
-                            var h = Wire.ReadHit(ref reader);
-                            MatchServer.OnHit(sender, h);
-                            break;
-                        }
-                        case MsgType.DropBomb:
-                        {
-                            var b = Wire.ReadBombDrop(ref reader);
-                            MatchServer.OnDropBomb(sender, b);
-                            break;
-                        }
-                        case MsgType.BombTrigger:
-                        {
-                            var t = Wire.ReadBombTrigger(ref reader);
-                            MatchServer.OnBombTrigger(sender, t);
-                            break;
-                        }
+                        case MsgType.State: MatchServer.OnState(sender, Wire.ReadTankState(ref reader)); break;
+                        case MsgType.Fire: MatchServer.OnFire(sender, Wire.ReadFire(ref reader)); break;
+                        case MsgType.Hit: MatchServer.OnHit(sender, Wire.ReadHit(ref reader)); break;
+                        case MsgType.DropBomb: MatchServer.OnDropBomb(sender, Wire.ReadBombDrop(ref reader)); break;
+                        case MsgType.BombTrigger: MatchServer.OnBombTrigger(sender, Wire.ReadBombTrigger(ref reader)); break;
                     }
                 }
                 else if (sender == NetworkManager.ServerClientId)
@@ -478,12 +453,7 @@ namespace WeTank
                     switch (type)
                     {
                         case MsgType.Lobby: MatchClient.ApplyLobby(Wire.ReadLobby(ref reader)); break;
-                        case MsgType.StateRelay:
-                        {
-                            var s = Wire.ReadTankState(ref reader);
-                            MatchClient.ApplyState(s);
-                            break;
-                        }
+                        case MsgType.StateRelay: MatchClient.ApplyState(Wire.ReadTankState(ref reader)); break;
                         case MsgType.FireRelay:
                         {
                             var f = Wire.ReadFire(ref reader);
@@ -493,18 +463,8 @@ namespace WeTank
                             MatchClient.ApplyFire(f);
                             break;
                         }
-                        case MsgType.Kill:
-                        {
-                            var k = Wire.ReadKill(ref reader);
-                            MatchClient.ApplyKill(k);
-                            break;
-                        }
-                        case MsgType.Respawn:
-                        {
-                            var r = Wire.ReadRespawn(ref reader);
-                            MatchClient.ApplyRespawn(r);
-                            break;
-                        }
+                        case MsgType.Kill: MatchClient.ApplyKill(Wire.ReadKill(ref reader)); break;
+                        case MsgType.Respawn: MatchClient.ApplyRespawn(Wire.ReadRespawn(ref reader)); break;
                         case MsgType.Notice: MatchClient.ApplyNotice(Wire.ReadString(ref reader)); break;
                         case MsgType.BombDropped:
                         {
@@ -513,12 +473,7 @@ namespace WeTank
                             MatchClient.ApplyBombDropped(b);
                             break;
                         }
-                        case MsgType.BombDetonated:
-                        {
-                            var d = Wire.ReadBombDetonation(ref reader);
-                            MatchClient.ApplyBombDetonated(d);
-                            break;
-                        }
+                        case MsgType.BombDetonated: MatchClient.ApplyBombDetonated(Wire.ReadBombDetonation(ref reader)); break;
                     }
                 }
             }

@@ -82,15 +82,15 @@ namespace WeTank
             // one extra send happens instead of a burst.
             m_SendTimer = Mathf.Min(m_SendTimer - sendInterval, sendInterval);
 
-            var move = m_Actor.Motor;
+            var motor = m_Actor.Motor;
             var state = new TankState
             {
                 ActorId = m_Actor.ActorId,
                 Seq = ++m_SendSeq,
                 Time = Time.timeAsDouble,
                 Position = m_Actor.Body.position,
-                Yaw = move.Yaw,
-                Speed = move.Speed, TurnRate = move.TurnRate,
+                Yaw = motor.Yaw,
+                Speed = motor.Speed, TurnRate = motor.TurnRate,
                 Alive = m_Actor.IsAlive,
                 Teleport = m_Actor.TeleportCounter,
             };

@@ -116,9 +116,9 @@ namespace WeTank
             if (cam == null) throw new System.InvalidOperationException("no main camera");
 
             // The player starts where the flat camera was, facing its way.
-            Transform headset = cam.transform;
-            Vector3 eye = headset.position;
-            float yaw = headset.eulerAngles.y;
+            Transform flat = cam.transform;
+            Vector3 eye = flat.position;
+            float yaw = flat.eulerAngles.y;
 
             var go = new GameObject("WeTank XR Rig");
             DontDestroyOnLoad(go);
@@ -404,9 +404,9 @@ namespace WeTank
             else m_DisplayLostFor = 0f;
             // With a headset on, the desktop window is often unfocused; the event system is told
             // it has focus so the UI keeps taking input.
-            var tab = UnityEngine.EventSystems.EventSystem.current;
-            if (tab != null && !tab.isFocused)
-                tab.SendMessage(
+            var system = UnityEngine.EventSystems.EventSystem.current;
+            if (system != null && !system.isFocused)
+                system.SendMessage(
                     "OnApplicationFocus",
                     true,
                     UnityEngine.SendMessageOptions.DontRequireReceiver);
@@ -672,10 +672,10 @@ namespace WeTank
             // Head position in rig space, before the rig's scale: the tracking space's own
             // rotation and offset applied by hand, so the leash is measured in real metres
             // whatever the player's size.
-            Vector3 space = m_TrackingSpace.localRotation * ct.localPosition + m_TrackingSpace.localPosition;
+            Vector3 head = m_TrackingSpace.localRotation * ct.localPosition + m_TrackingSpace.localPosition;
             // Example: 0.7m from the centring gives (0.7-0.55)/0.3 = 0.5 alpha; 0.85m or more is
             // fully black.
-            return Mathf.Clamp01((space.magnitude - LeashMeters) / LeashFadeMeters);
+            return Mathf.Clamp01((head.magnitude - LeashMeters) / LeashFadeMeters);
         }
 
         void ApplyFade()

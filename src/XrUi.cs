@@ -67,7 +67,7 @@ namespace WeTank
         static XrPointerInput s_Input;
         static BaseInputModule s_Module;
 
-        // Rafraichit les canvases actuels, puis clavier virtuel minimal.
+        // Moves the current canvases into world space, then builds the minimal virtual keyboard.
         internal static void EnterVr()
         {
             // HudLayout.End runs before any conversion so the layout editor is closed when
@@ -100,7 +100,7 @@ namespace WeTank
             s_Input = null;
             // The values are copied into a list before Restore runs, and the dictionary is cleared
             // only once every canvas is back.
-            foreach (var convertedCanvas in new List<Saved>(s_Converted.Values)) Restore(convertedCanvas);
+            foreach (var saved in new List<Saved>(s_Converted.Values)) Restore(saved);
             s_Converted.Clear();
         }
 
@@ -207,7 +207,7 @@ namespace WeTank
         /// Each segment between '|' characters becomes one row of keys, top to bottom.
         /// </summary>
         const string Rows = "1234567890|QWERTYUIOP|ASDFGHJKL|ZXCVBNM";
-        const float Key = 84f;
+        const float KeySize = 84f;
         const float Gap = 8f;
 
         static XrKeyboard s_Instance;
@@ -246,28 +246,25 @@ namespace WeTank
             UIKit.Stretch(m_Panel, 0, 0, 0, 0);
             UIKit.VBox(m_Panel, Gap, new RectOffset(20, 20, 20, 20), TextAnchor.UpperCenter, false);
 
-            var rows = Rows.Split('|');
-            foreach (var keys in rows)
+            foreach (var keys in Rows.Split('|'))
             {
                 var row = UIKit.Rect("Row", m_Panel);
                 UIKit.HBox(row, Gap, null, TextAnchor.MiddleCenter, false);
-                UIKit.Size(row, 1060f, Key, -1f, -1f);
-                foreach (var c in keys)
+                UIKit.Size(row, 1060f, KeySize, -1f, -1f);
+                foreach (var key in keys)
                 {
-                    // The char is copied into a local so each button's lambda keeps its own key.
-                    var key = c;
                     UIKit.Button(row, key.ToString(), UIKit.Blue, UIKit.BlueDark, () => Type(key),
-                        Key, Key, 40f, "Key " + key);
+                        KeySize, KeySize, 40f, "Key " + key);
                 }
             }
 
             var last = UIKit.Rect("Row", m_Panel);
             UIKit.HBox(last, Gap, null, TextAnchor.MiddleCenter, false);
-            UIKit.Size(last, 1060f, Key, -1f, -1f);
-            UIKit.Button(last, "abc", UIKit.Grey, UIKit.GreyDark, () => m_Shift = !m_Shift, 150f, Key, 34f, "Shift");
-            UIKit.Button(last, "SPACE", UIKit.Blue, UIKit.BlueDark, () => Type(' '), 380f, Key, 36f, "Space");
-            UIKit.Button(last, "DEL", UIKit.Red, UIKit.RedDark, Backspace, 150f, Key, 36f, "Backspace");
-            UIKit.Button(last, "DONE", UIKit.Green, UIKit.GreenDark, Done, 200f, Key, 38f, "Done");
+            UIKit.Size(last, 1060f, KeySize, -1f, -1f);
+            UIKit.Button(last, "abc", UIKit.Grey, UIKit.GreyDark, () => m_Shift = !m_Shift, 150f, KeySize, 34f, "Shift");
+            UIKit.Button(last, "SPACE", UIKit.Blue, UIKit.BlueDark, () => Type(' '), 380f, KeySize, 36f, "Space");
+            UIKit.Button(last, "DEL", UIKit.Red, UIKit.RedDark, Backspace, 150f, KeySize, 36f, "Backspace");
+            UIKit.Button(last, "DONE", UIKit.Green, UIKit.GreenDark, Done, 200f, KeySize, 38f, "Done");
 
             m_Panel.gameObject.SetActive(false);
         }
