@@ -1,10 +1,10 @@
 namespace WeTank
 {
+    /// <summary>
+    /// The set of available camera modes.
+    /// </summary>
     public enum CameraView
     {
-        /// <summary>
-        /// The set of available camera modes.
-        /// </summary>
         Overview, Chase, Cockpit, Follow, Isometric
     }
 }

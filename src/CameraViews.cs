@@ -1,8 +1,8 @@
 namespace WeTank
 {
     /// <summary>
-    /// Pure helpers (no Unity objects) deciding which camera view is active,
-    /// whether it is a 3D or 2D view, and cycling the <see cref="CameraView"/> modes.
+    /// Pure helpers (no Unity objects) for the <see cref="CameraView"/> modes: labels, 3D or 2D,
+    /// which views the player can choose, and sanitising stored values.
     /// </summary>
     public static class CameraViews
     {

@@ -1,11 +1,11 @@
 namespace WeTank
 {
+    /// <summary>
+    /// Values are explicit so that renaming or reordering members leaves stored numbers
+    /// unchanged.
+    /// </summary>
     public enum FlowState
     {
-        /// <summary>
-        /// Values are explicit so that renaming or reordering members leaves stored numbers
-        /// unchanged.
-        /// </summary>
         Boot = 0,
         MainMenu = 1,
         Connecting = 2,

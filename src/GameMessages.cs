@@ -67,11 +67,11 @@ namespace WeTank
         Playing = 2,
         RoundOver = 3
     }
+    /// <summary>
+    /// Values 1 to 19 are messages from clients; 20 and up are sent by the server.
+    /// </summary>
     public enum MsgType : byte
     {
-        /// <summary>
-        /// Values 1 to 19 are messages from clients; 20 and up are sent by the server.
-        /// </summary>
         Profile = 1,
         Ready = 2,
         State = 3,
@@ -99,7 +99,8 @@ namespace WeTank
         /// </summary>
         public float Protection;
         /// <summary>
-        /// A nonzero Teleport marks the position as a jump, not as movement.
+        /// The seat's new teleport count, bumped on every placement, so the jump is never read as
+        /// movement.
         /// </summary>
         public byte Teleport;
     }
@@ -144,7 +145,7 @@ namespace WeTank
         public float Speed;
         public float TurnRate;
         public bool Alive;
-        /// Marks the frames of an actor's state where position jumped.
+        /// The sender's teleport count; a change from the receiver's count marks a jump.
         public byte Teleport;
     }
 }

@@ -62,12 +62,12 @@ namespace WeTank
             /// </summary>
             public int ShownColor = int.MinValue;
             public bool Shown;
-            /// <summary>
-            /// Tags are pooled by index: slots below m_Used belong to tanks drawn this frame, and
-            /// the rest stay hidden with Tank cleared.
-            /// </summary>
             public RectTransform World; // null while on the overlay
         }
+        /// <summary>
+        /// Tags are pooled by index: slots below m_Used belong to tanks drawn this frame, and
+        /// the rest stay hidden with Tank cleared.
+        /// </summary>
         readonly List<Tag> m_Tags = new List<Tag>();
 
         public static HudNameTags Create()

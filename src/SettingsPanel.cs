@@ -7,7 +7,7 @@ using TMPro;
 
 namespace WeTank
 {
-    // The pause menu's Settings dialog, centred on the full-screen canvas. Volume changes apply live
+    // The Settings dialog of the main and pause menus, centred on the full-screen canvas. Volume changes apply live
     // and are saved when the dialog closes. The minimap and fullscreen toggles apply straight away
     // too. Opening sets UIState.SettingsOpen, so the gameplay controls give way while the pointer
     // works the sliders.
@@ -55,7 +55,7 @@ namespace WeTank
             UIKit.Stretch(dim.rectTransform);
 
             var panel = UIKit.Panel(m_Root, UIKit.Cream, 32, 5f, true, "Panel");
-            var panelRect = panel.rectTransform; // explicit: Graphic.rectTransform shadows the Component one
+            var panelRect = panel.rectTransform;
             UIKit.Place(panelRect, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(PanelWidth, 0f));
             UIKit.VBox(panelRect, 14f, new RectOffset(40, 40, 26, 36), TextAnchor.UpperCenter);
             UIKit.FitContent(panel, vertical: true);
@@ -148,8 +148,7 @@ namespace WeTank
 
         static int CameraSetting()
         {
-            // An unknown view gives a negative index, so the selector falls back to the first
-            // segment.
+            // Sanitize turns an unknown stored view into the default; the Max only guards the index.
             return Mathf.Max(0, CameraViews.IndexOf(CameraViews.Sanitize(GameSettings.CameraView)));
         }
 

@@ -1,10 +1,10 @@
 namespace WeTank
 {
+    /// <summary>
+    /// Values are explicit, so a new sound must take the next unused number.
+    /// </summary>
     public enum SfxId
     {
-        /// <summary>
-        /// Values are explicit, so a new sound must take the next unused number.
-        /// </summary>
         Fire = 0,
         Bounce = 1,
         BulletClash = 2,

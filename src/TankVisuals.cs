@@ -173,7 +173,7 @@ namespace WeTank
         }
 
         // The eye sits over the head's centre, a little above its middle, and just in front of the
-        // head's front face (front being -Z on a turned model), in the untuned model's space.
+        // head's front face (front being -Z on a turned model), in the unturned model's space.
         private static bool MeasureEye(Transform model, out Vector3 eye)
         {
             eye = default;
